@@ -105,7 +105,7 @@ namespace Mpv.NET.Client
                 int numcmd = this.numPartie * 256 + 53;
                 // The duration travels in lParam, with command 53 in the low byte of wParam.
                 App.PostMessage(this.playerWindowHandle, 0x0476 /*WM_USER+118*/, numcmd, duration);
-                AjouteDebug("sendnext to player");
+                AjouteDebug("sendDuration to player");
             }
             catch { }
         }

@@ -76,7 +76,7 @@ namespace Mpv.NET.Client
                 myApp.windowHandle = int.Parse(value);
             if (argDictionary.TryGetValue("--nts9", out value))
                 myApp.numPartie = int.Parse(value);
-            if (argDictionary.TryGetValue("--videosNumber", out value))
+            if (argDictionary.TryGetValue("--videosnumber", out value))
                 videosNumber = int.Parse(value);
 
             // si windowHandle est a zero alors la fenetre n'a pas de parent et il faut lui donner la valeur de playerWindowHandle
@@ -259,6 +259,7 @@ namespace Mpv.NET.Client
             if (!keepOnTop)
                 return;
             Window window = (Window)sender;
+            window.Topmost = true;
         }
 
         private void Window_PreviewLostKeyboardFocus(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e)
@@ -266,6 +267,7 @@ namespace Mpv.NET.Client
             if (!keepOnTop)
                 return;
             Window window = (Window)sender;
+            window.Topmost = true;
         }
 
         private void Window_Closed(object sender, EventArgs e)
