@@ -28,15 +28,15 @@ namespace Mpv.NET.Player
         private readonly List<string> playlist = new List<string>();
 
         /// <summary>
-        /// Runs "loadfile &lt;file&gt; [replace|append]": replace (the default) makes the file the
-        /// only and current one, append adds it after the others.
+        /// Runs "loadfile &lt;file&gt; [append]": alone it makes the file the only and current one,
+        /// with append it adds the file after the others.
         /// </summary>
         public void Command(params string[] args)
         {
             if (args.Length < 2 || args[0] != "loadfile")
                 throw new NotSupportedException("unsupported command: " + string.Join(" ", args));
 
-            if (args.Length < 3 || args[2] == "replace")
+            if (args.Length < 3)
                 playlist.Clear();
             else if (args[2] != "append")
                 throw new NotSupportedException("unsupported loadfile mode: " + args[2]);
