@@ -224,11 +224,12 @@ namespace Mpv.NET.Client
                                 sr.Close();
                                 sr.Dispose();
                                 myApp.AjouteDebug("newfile=" + newfile);
-                                videosNumber++;
                                 player.mpv.Command(new string[] { "loadfile", newfile, "append" }); // ajoute le fichier a la liste des fichiers a jouer
+                                videosNumber++;
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                myApp.AjouteDebug("next file error: " + ex.Message);
                             }
                             break;
 
