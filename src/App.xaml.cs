@@ -49,7 +49,7 @@ namespace Mpv.NET.Client
         {
             string mes = string.Format("DispatcherUnhandledException: Exception occurs in {0}", e.Exception.Message);
             AjouteDebug(mes);
-            AjouteDebug(e.Exception.StackTrace.ToString());
+            AjouteDebug(e.Exception.StackTrace);
             // Marking the exception handled stops WPF's default crash dialog, so the explicit exit
             // below decides how the process ends.
             e.Handled = true;
@@ -130,21 +130,21 @@ namespace Mpv.NET.Client
             try
             {
                 string path = this.logfile;
-                StreamWriter etatq;
+                StreamWriter logWriter;
                 if (File.Exists(path))
                 {
-                    etatq = File.AppendText(path);
+                    logWriter = File.AppendText(path);
                 }
                 else
                 {
-                    etatq = File.CreateText(path);
+                    logWriter = File.CreateText(path);
                 }
                 // Each call opens the file, writes one timestamped line and closes it, so no
                 // handle stays open between calls.
-                etatq.WriteLine(DateTime.Now.ToString() + ":" + mes);
-                etatq.Flush();
-                etatq.Close();
-                etatq.Dispose();
+                logWriter.WriteLine(DateTime.Now.ToString() + ":" + mes);
+                logWriter.Flush();
+                logWriter.Close();
+                logWriter.Dispose();
 
             }
             catch { };

@@ -198,7 +198,6 @@ namespace Mpv.NET.Client
 
             var message = (WindowMessage)msg;
             var wparam = wParam.ToInt32();
-            var lparam = lParam.ToInt32();
 
 
             switch (message)
